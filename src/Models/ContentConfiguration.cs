@@ -10,3 +10,21 @@ public sealed class ContentConfiguration
     public List<FeatureConfiguration> Features { get; set; } = [];
     public List<ModConfiguration> Mods { get; set; } = [];
 }
+
+public sealed class NewsConfiguration
+{
+    public string Title { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+}
+
+public sealed class EventConfiguration
+{
+    public string Title { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+}
+
+public sealed class FeatureConfiguration
+{
+    public string Title { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+}

@@ -62,3 +62,9 @@ public sealed class ConnectionConfiguration
     public string ConnectTarget { get; set; } = string.Empty;
     public string StatusEndpoint { get; set; } = string.Empty;
 }
+
+public sealed class LinkConfiguration
+{
+    public string Website { get; set; } = string.Empty;
+    public string Discord { get; set; } = string.Empty;
+}
