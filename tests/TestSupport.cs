@@ -1,0 +1,66 @@
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace DormeTec.Tests;
+
+internal static class TestSupport
+{
+    /// <summary>
+    /// LocalApplicationData is XDG_DATA_HOME on Linux: the services' files go to a temporary folder,
+    /// never into the machine's home.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryDataHome() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("dormetec-data-").FullName);
+
+    public static string DataDirectory =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObvaVexRP");
+
+    public static string NewDirectory() => Directory.CreateTempSubdirectory("dormetec-test-").FullName;
+
+    public static X509Certificate2 CreateCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+    }
+
+    public static string Fingerprint(X509Certificate2 certificate) =>
+        Convert.ToHexString(SHA256.HashData(certificate.RawData));
+}
+
+/// <summary>
+/// A small HTTP or HTTPS server on 127.0.0.1 with a free port, answering every request with the
+/// given handler.
+/// </summary>
+internal sealed class LocalServer : IAsyncDisposable
+{
+    private readonly WebApplication application;
+
+    private LocalServer(WebApplication application) => this.application = application;
+
+    public string Url => application.Urls.First();
+
+    public static async Task<LocalServer> StartAsync(RequestDelegate handler, X509Certificate2? certificate = null)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0, listen =>
+        {
+            if (certificate is not null) listen.UseHttps(certificate);
+        }));
+        var application = builder.Build();
+        application.Run(handler);
+        await application.StartAsync();
+        return new LocalServer(application);
+    }
+
+    public async ValueTask DisposeAsync() => await application.DisposeAsync();
+}
