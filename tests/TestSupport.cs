@@ -64,3 +64,14 @@ internal sealed class LocalServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync() => await application.DisposeAsync();
 }
+
+/// <summary>
+/// Records each report at once, where Progress&lt;T&gt; would post it later.
+/// </summary>
+internal sealed class Recorder<T>(List<T> reports) : IProgress<T>
+{
+    public void Report(T value)
+    {
+        lock (reports) reports.Add(value);
+    }
+}
