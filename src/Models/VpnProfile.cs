@@ -43,7 +43,8 @@ public sealed class VpnProfile
 /// </summary>
 public sealed record VpnEnrollmentRequest(
     string InstallationId,
-    string PublicKey);
+    string PublicKey,
+    string EnrollmentCode);
 
 public sealed record VpnEnrollmentResponse(
     string TunnelName,

@@ -34,7 +34,7 @@ namespace DormeTec.Services
             return helperClient.IsAvailableAsync(configuration.HelperPipeName, cancellationToken);
         }
 
-        public async Task ProvisionAsync(VpnConfiguration configuration, CancellationToken cancellationToken)
+        public async Task ProvisionAsync(VpnConfiguration configuration, string enrollmentCode, CancellationToken cancellationToken)
         {
             var profile = await profileService.LoadAsync(cancellationToken) ?? new VpnProfile();
             // The installation id and private key are created once and reused, so re-provisioning
@@ -58,6 +58,7 @@ namespace DormeTec.Services
             var response = await provisioningService.EnrollAsync(
                 profile.InstallationId,
                 publicKey,
+                enrollmentCode,
                 cancellationToken);
             // A configured server key pins the server; a different key returned at enrolment
             // aborts before anything is saved.

@@ -35,9 +35,9 @@ public sealed class VpnProvisioningService : IDisposable
         };
     }
 
-    public async Task<VpnEnrollmentResponse> EnrollAsync(Guid installationId, string publicKey, CancellationToken cancellationToken)
+    public async Task<VpnEnrollmentResponse> EnrollAsync(Guid installationId, string publicKey, string enrollmentCode, CancellationToken cancellationToken)
     {
-        var request = new VpnEnrollmentRequest(installationId.ToString("D"), publicKey);
+        var request = new VpnEnrollmentRequest(installationId.ToString("D"), publicKey, enrollmentCode);
         HttpResponseMessage response;
         // A pinning mismatch shows up here as HttpRequestException, hence the message about a
         // secure connection.

@@ -1,8 +1,9 @@
 // Stand-ins for the servers the launcher talks to, so that it can be tried on one machine; one
-// program, bound to 127.0.0.1 only: the game server over HTTP on port 30120 (GameServer.cs) and the
-// update server over HTTPS on port 30443 (UpdateServer.cs). The HTTPS certificate is self-signed,
-// made at the first start and kept beside the program as backend.pfx, so its SHA-256, printed at
-// every start, stays the same for launcher.json.
+// program, bound to 127.0.0.1 only: the game server over HTTP on port 30120 (GameServer.cs), the
+// update server and the VPN provisioning API over HTTPS on port 30443 (UpdateServer.cs,
+// ProvisioningApi.cs) and the VPN helper's named pipe (VpnHelper.cs). The HTTPS certificate is
+// self-signed, made at the first start and kept beside the program as backend.pfx, so its SHA-256,
+// printed at every start, stays the same for launcher.json.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -20,6 +21,9 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 var app = builder.Build();
 GameServer.Map(app);
 UpdateServer.Map(app);
+ProvisioningApi.Map(app);
+Console.WriteLine("VPN server public key: " + ProvisioningApi.ServerPublicKey);
+_ = VpnHelper.RunAsync(app.Lifetime.ApplicationStopping);
 app.Run();
 
 static X509Certificate2 LoadOrCreateCertificate(string path)
