@@ -75,3 +75,33 @@ internal sealed class Recorder<T>(List<T> reports) : IProgress<T>
         lock (reports) reports.Add(value);
     }
 }
+
+internal static class Packages
+{
+    /// <summary>
+    /// Writes a zip of the given entries and returns its path.
+    /// </summary>
+    public static string Zip(string path, params (string Name, byte[] Data)[] entries)
+    {
+        using (var archive = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            foreach (var (name, data) in entries)
+            {
+                using var stream = archive.CreateEntry(name).Open();
+                stream.Write(data);
+            }
+        }
+
+        return path;
+    }
+
+    public static string Sha256(byte[] data) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data));
+
+    public static string Sha256(string path) => Sha256(File.ReadAllBytes(path));
+
+    /// <summary>
+    /// FiveM.app\plugins under a new folder, as the main window hands it to the mod services.
+    /// </summary>
+    public static string NewPluginsDirectory() =>
+        Directory.CreateDirectory(Path.Combine(TestSupport.NewDirectory(), "FiveM.app", "plugins")).FullName;
+}
