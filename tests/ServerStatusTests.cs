@@ -33,7 +33,10 @@ public sealed class ServerStatusTests
     public async Task JoinLinkAndHttpErrorGiveOffline()
     {
         await using var server = await LocalServer.StartAsync(context =>
-            Task.FromResult(context.Response.StatusCode = 500));
+        {
+            context.Response.StatusCode = 500;
+            return Task.CompletedTask;
+        });
         using var service = new ServerStatusService();
 
         var joinLink = await service.GetStatusAsync("ObvaVex", "", "https://cfx.re/join/abc123");
