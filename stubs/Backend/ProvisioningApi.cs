@@ -28,7 +28,7 @@ internal static class ProvisioningApi
                 ? JsonSerializer.Deserialize<EnrollmentState>(File.ReadAllText(StatePath))!
                 : new EnrollmentState([], []);
             var code = request.EnrollmentCode?.Trim() ?? string.Empty;
-            if (!File.ReadLines(CodesPath).Any(line => line.Trim() == code && code.Length > 0) || state.UsedCodes.Contains(code))
+            if (code.Length == 0 || !File.ReadLines(CodesPath).Any(line => line.Trim() == code) || state.UsedCodes.Contains(code))
                 return Results.Json(new ApiError("invalid_code", "Код активации неверный, уже использован или истёк."), statusCode: 401);
             if (!IsWireGuardKey(request.PublicKey) || !Guid.TryParse(request.InstallationId, out var installationId))
                 return Results.Json(new ApiError("invalid_request", "Запрос активации повреждён."), statusCode: 400);
