@@ -29,18 +29,20 @@ public sealed class LauncherUpdateServiceTests
     private static LauncherUpdateService Service(string origin, string fingerprint) =>
         new(new UpdateConfiguration { ManifestUrl = origin + "/manifest.json", CertificateSha256 = fingerprint });
 
-    [Fact]
-    public async Task NewerManifestIsDownloadedVerifiedUnderItsVersionName()
+    [Theory]
+    [InlineData("v99.1.0-beta", "99.1.0")]
+    [InlineData("99.2", "99.2")]
+    public async Task NewerManifestIsDownloadedVerifiedUnderItsVersionName(string version, string fileVersion)
     {
         using var certificate = TestSupport.CreateCertificate();
-        await using var server = await StartUpdateServerAsync(certificate, origin => Manifest("99.1.0", origin + "/setup.exe"));
+        await using var server = await StartUpdateServerAsync(certificate, origin => Manifest(version, origin + "/setup.exe"));
         using var service = Service(server.Url, TestSupport.Fingerprint(certificate));
         var progress = new List<double>();
 
         var manifest = await service.CheckAsync(CancellationToken.None);
         var path = await service.DownloadAsync(manifest!, new Recorder<double>(progress), CancellationToken.None);
 
-        Assert.Equal(Path.Combine(UpdatesDirectory, "ObvaVexRP-Launcher-Setup-99.1.0.exe"), path);
+        Assert.Equal(Path.Combine(UpdatesDirectory, $"ObvaVexRP-Launcher-Setup-{fileVersion}.exe"), path);
         Assert.Equal(Installer, await File.ReadAllBytesAsync(path));
         Assert.Equal(1, progress[^1]);
     }

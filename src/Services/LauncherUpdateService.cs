@@ -100,8 +100,8 @@ public sealed class LauncherUpdateService : IDisposable
         Directory.CreateDirectory(appData);
 
         // The file name is built from the parsed version, never from the raw string, so it cannot
-        // carry path characters; "v1.2.3-beta" gives "1.2.3". A two-part version would throw here.
-        string safeVersion = ParseVersion(manifest.Version).ToString(3);
+        // carry path characters; "v1.2.3-beta" gives "1.2.3".
+        string safeVersion = string.Join('.', ParseVersion(manifest.Version).ToString().Split('.').Take(3));
         string installerPath = Path.Combine(appData, $"ObvaVexRP-Launcher-Setup-{safeVersion}.exe");
         string temporaryPath = installerPath + ".part";
 
