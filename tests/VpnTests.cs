@@ -129,6 +129,21 @@ public sealed class VpnClientTests
         Assert.False(await client.IsProvisionedAsync(new VpnConfiguration { ServerPublicKey = "other" }, CancellationToken.None));
     }
 
+    [Theory]
+    [InlineData("10.66.0.2/32\nPostUp = cmd", "10.66.0.1")]
+    [InlineData("10.66.0.2/32", "10.66.0.1\nPostUp = cmd")]
+    public async Task ProfileWithALineBreakInAddressOrDnsIsRefusedBeforeConnecting(string address, string dnsServer)
+    {
+        await profileService.SaveAsync(new VpnProfile
+        {
+            InstallationId = Guid.NewGuid(), ProtectedPrivateKey = "protected", Address = address, DnsServers = [dnsServer],
+            ServerPublicKey = Convert.ToBase64String(new byte[32]), Endpoint = "127.0.0.1:51820", AllowedIps = ["10.66.0.0/24"]
+        });
+
+        var exception = await Assert.ThrowsAsync<VpnException>(() => client.ConnectAsync(new VpnConfiguration(), CancellationToken.None));
+        Assert.Equal("VPN-профиль повреждён или содержит неверные параметры.", exception.Message);
+    }
+
     [Fact]
     public async Task ProvisioningWithoutWireGuardIsRefused()
     {

@@ -142,11 +142,13 @@ namespace DormeTec.Services
 
         private static void ValidateProfile(VpnProfile profile)
         {
-            // Line breaks in endpoint or allowed IPs are rejected so values cannot add extra lines
-            // to the generated config.
+            // Line breaks in address, DNS servers, endpoint or allowed IPs are rejected so values
+            // cannot add extra lines to the generated config.
             if (!profile.IsProvisioned
                 || !TryValidateWireGuardKey(profile.ServerPublicKey)
                 || !System.Net.IPAddress.TryParse(profile.Address.Split('/')[0], out _)
+                || profile.Address.IndexOfAny(['\r', '\n']) >= 0
+                || profile.DnsServers.Any(value => value.IndexOfAny(['\r', '\n']) >= 0)
                 || profile.Endpoint.IndexOfAny(['\r', '\n']) >= 0
                 || profile.AllowedIps.Any(value => value.IndexOfAny(['\r', '\n']) >= 0))
             {
