@@ -191,6 +191,7 @@ public sealed class ReShadePresetInstallationTests
 
         Assert.DoesNotContain("StateProtocolPresets", File.ReadAllText(ini));
         Assert.False(ReShadePresetInstallationService.HasPresetInstallation(plugins));
+        Assert.Empty(Directory.GetDirectories(plugins, "StateProtocolPresets*"));
     }
 
     [Fact]

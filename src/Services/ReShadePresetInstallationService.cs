@@ -223,7 +223,7 @@ public sealed class ReShadePresetInstallationService
         var id = Guid.NewGuid().ToString("N")[..8];
         var backup = presets + "-backup-" + id;
         // The library backup is placed inside the presets backup, so one directory holds both for
-        // rollback.
+        // rollback and is deleted once the uninstall has succeeded.
         var libraryBackup = Path.Combine(backup, "shader-library");
         var tempIni = ini + "." + id + ".tmp";
         try
@@ -255,6 +255,8 @@ public sealed class ReShadePresetInstallationService
                 Directory.Move(backup, presets);
                 throw;
             }
+            try { Directory.Delete(backup, true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
         finally
         {
