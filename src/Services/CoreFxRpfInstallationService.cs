@@ -124,6 +124,8 @@ public sealed class CoreFxRpfInstallationService
                 File.Move(Path.Combine(stage, name), Path.Combine(mods, name));
             }
 
+            // Every moved file is back in mods, so nothing in the stage is still needed.
+            Directory.Delete(stage, recursive: true);
             throw;
         }
 

@@ -24,7 +24,9 @@ public sealed class ProjectContentService : IDisposable
         {
             throw new InvalidDataException("Указан неверный адрес сервера проекта.");
         }
-        await using var stream = await httpClient.GetStreamAsync(uri, cancellationToken);
+        // GetAsync reads the whole body within the timeout, so a stalled body cannot hang the parse.
+        using var response = await httpClient.GetAsync(uri, cancellationToken);
+        await using var stream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync(cancellationToken);
         using var document = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
         var root = document.RootElement;
         var resources = root.TryGetProperty("resources", out var list) && list.ValueKind == JsonValueKind.Array

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using DormeTec.Models;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
 
 namespace DormeTec.Services;
 
@@ -51,15 +52,24 @@ public sealed class VpnProvisioningService : IDisposable
             // For 409 and other errors the server's own message is preferred when the body parses,
             // else a fallback text.
             if (response.StatusCode == System.Net.HttpStatusCode.Conflict)
-                throw new VpnException((await response.Content.ReadFromJsonAsync<VpnApiError>(cancellationToken))?.Message ?? "Этот VPN-профиль уже привязан к другому устройству.");
+                throw new VpnException(await ReadErrorMessageAsync(response, cancellationToken) ?? "Этот VPN-профиль уже привязан к другому устройству.");
             if (!response.IsSuccessStatusCode)
-                throw new VpnException((await response.Content.ReadFromJsonAsync<VpnApiError>(cancellationToken))?.Message ?? $"Сервер активации вернул ошибку {(int)response.StatusCode}.");
+                throw new VpnException(await ReadErrorMessageAsync(response, cancellationToken) ?? $"Сервер активации вернул ошибку {(int)response.StatusCode}.");
             return await response.Content.ReadFromJsonAsync<VpnEnrollmentResponse>(cancellationToken)
                 ?? throw new VpnException("Сервер активации вернул пустой ответ.");
         }
     }
 
     public void Dispose() => httpClient.Dispose();
+
+    /// <summary>
+    /// The server's own error message, or null when the body is empty or not JSON.
+    /// </summary>
+    private static async Task<string?> ReadErrorMessageAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        try { return (await response.Content.ReadFromJsonAsync<VpnApiError>(cancellationToken))?.Message; }
+        catch (JsonException) { return null; }
+    }
 
     private static byte[] ParseFingerprint(string value)
     {
