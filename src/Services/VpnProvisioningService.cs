@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using DormeTec.Models;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 
 namespace DormeTec.Services;
